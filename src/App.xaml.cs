@@ -1,0 +1,6 @@
+namespace CanopyBackup
+{
+	public partial class App : System.Windows.Application
+	{
+	}
+}
