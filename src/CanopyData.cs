@@ -142,9 +142,10 @@ namespace CanopyBackup
                 // The fields beside the path can be edited only while the folder is inactive.
                 cbxActive.Checked += (s, e) => { Active = true; tbxKeepGens.IsReadOnly = tbxKeepWithin.IsReadOnly = true; };
                 cbxActive.Unchecked += (s, e) => { Active = false; tbxKeepGens.IsReadOnly = tbxKeepWithin.IsReadOnly = false; };
+                // A negative count would make CopyPathFile delete the whole backup set.
                 tbxKeepGens.TextChanged += (s, e) =>
                 {
-                    if (!int.TryParse(tbxKeepGens.Text, out KeepGenerations)) KeepGenerations = -1;
+                    if (!int.TryParse(tbxKeepGens.Text, out KeepGenerations) || KeepGenerations < 0) KeepGenerations = -1;
                 };
                 // A new period needs a complete backup made under it.
                 tbxKeepWithin.TextChanged += (s, e) =>
