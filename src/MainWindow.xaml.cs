@@ -54,10 +54,9 @@ namespace CanopyBackup
 
             cnpy = new CanopyData();
 
-            // Settings are read only when the user's own settings file already exists. The initial
-            // or admin file in the working folder is loaded first, and then the user file is
-            // loaded over it.
-            if (File.Exists(cnpy.VerifyFileName(fileSettings, pathSettings)))
+            // The initial or admin file in the working folder is loaded first, also on a first run
+            // when the user has no settings file yet, and then the user file is loaded over it.
+            if (File.Exists(cnpy.VerifyFileName(fileSettings, pathSettings)) || File.Exists(cnpy.VerifyFileName(fileSettings, System.Environment.CurrentDirectory)))
             {   // This is an Administrator/Owner or User's Application Data version
                 if (File.Exists(cnpy.VerifyFileName(fileSettings, System.Environment.CurrentDirectory)))
                 {   // this is an initial/admin settings file.
@@ -70,7 +69,7 @@ namespace CanopyBackup
                     }
                 }
 
-                cnpy.Load(fileSettings, pathSettings);
+                if (File.Exists(cnpy.VerifyFileName(fileSettings, pathSettings))) cnpy.Load(fileSettings, pathSettings);
             }
 
             #endregion
@@ -257,7 +256,7 @@ namespace CanopyBackup
             // The checkbox shows the mode that was forced on above.
             cbxStandAloneMode.IsChecked = cnpy.StandAloneMode;
             // read in folders to scan for backup.
-            await Task.Run(() => { ScanFldrs(); });
+            await Task.Run(() => ScanFldrs());
 
             // The timer starts only after the startup scan, so a tick never runs at the same time
             // as that scan.
@@ -335,7 +334,9 @@ namespace CanopyBackup
         private void lbxBkpFldrs_Drop(object sender, DragEventArgs e)
         {
             // The timer is paused while the backup list changes, so a tick never walks the list as
-            // it is being changed.
+            // it is being changed. It is switched back on only if it was on: a tick or a scan that
+            // is still running has switched it off and switches it on when it ends.
+            bool timerWasOn = rt.Enabled;
             rt.Enabled = false;
 
             if (e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop))
@@ -356,7 +357,7 @@ namespace CanopyBackup
                 }
             }
 
-            rt.Enabled = true;
+            rt.Enabled = timerWasOn;
         }
 
         private void lbxCanopyFldrs_Drop(object sender, DragEventArgs e)
@@ -446,14 +447,14 @@ namespace CanopyBackup
                 }
             }
                 List<CanopyData.BackupFldr> notYetBkpUpFldrs = new List<CanopyData.BackupFldr>();
-                notYetBkpUpFldrs.AddRange(cnpy.lstBkpFldrs.Select(x => x).Where(x => x.DoFullBackup));
+                notYetBkpUpFldrs.AddRange(cnpy.lstBkpFldrs.ToList().Select(x => x).Where(x => x.DoFullBackup));
 
             // ctrMinutes counts down one per tick. A real scan happens every _tmrInterval ticks,
             // for example every 7 minutes, and the counter is then reset.
             ctrMinutes--;
             if (ctrMinutes < 1)
             {   // go scan and only copy ones that have been updated/created over _tmrInterval ago
-                await Task.Run(() => { ScanFldrs(); });
+                await Task.Run(() => ScanFldrs());
 
                 ctrMinutes = _tmrInterval;
                 ProgressLogWriter("> Next Backup check at " + DateTime.Now.AddMinutes(_tmrInterval).ToString("HH:mm"));
@@ -548,7 +549,7 @@ namespace CanopyBackup
             // The timer is paused during the manual scan, and the countdown is reset afterwards,
             // so an automatic scan doesn't follow straight after.
             rt.Enabled = false;
-            await Task.Run(() => { ScanFldrs(); });
+            await Task.Run(() => ScanFldrs());
 
             rt.Enabled = true;
             ctrMinutes = _tmrInterval;
@@ -569,9 +570,9 @@ namespace CanopyBackup
             {
                 foreach (var folder in Directory.EnumerateDirectories(from))
                 {
-                    // Removing the source prefix and its separator leaves the relative name, which
-                    // is then placed under dest.
-                    string sub = Path.Combine(dest, folder.Substring(from.Length + 1));
+                    // The name relative to the source is placed under dest. A drive root such as
+                    // E:\ already ends with its separator, so no fixed length is cut off.
+                    string sub = Path.Combine(dest, Path.GetRelativePath(from, folder));
 
                     if (!Directory.Exists(sub))
                     {
@@ -584,7 +585,7 @@ namespace CanopyBackup
 
                 foreach (var file in Directory.EnumerateFiles(from))
                 {
-                    string destFile = Path.Combine(dest, file.Substring(from.Length + 1));
+                    string destFile = Path.Combine(dest, Path.GetRelativePath(from, file));
                     ProgressLogWriter(">>> Copying " + file + " to " + destFile);
                     // An older copy at the destination is removed first, because File.Copy does
                     // not overwrite unless told to.
@@ -611,7 +612,7 @@ namespace CanopyBackup
 
         System.Timers.Timer rt;
         const int _tmrInterval = 7;
-        private async void ScanFldrs()
+        private async Task ScanFldrs()
         {
             //For each backup folder check it for changes and copy any new files to Canopy folder
             try
@@ -622,7 +623,9 @@ namespace CanopyBackup
                 // are still picked up. For example, if the last run was 95 minutes ago, it checks
                 // the last 95 minutes.
                 minsToCheck = Convert.ToInt32(DateTime.Now.Subtract(cnpy.lastRun).TotalMinutes);
-                foreach (var bkpFldrDtls in cnpy.lstBkpFldrs)
+                // A copy of the list is walked, because a folder dropped in meanwhile is added on the
+                // UI thread.
+                foreach (var bkpFldrDtls in cnpy.lstBkpFldrs.ToList())
                 {
                     if (bkpFldrDtls.Active)
                     {
@@ -846,9 +849,10 @@ namespace CanopyBackup
                 catch (Exception ex)
                 {
                     string ExMessage = ex.Message;
-                    // Copy failures are shown only when all messages are enabled. Retention still
-                    // runs afterwards.
-                    if (cnpy.ShowAllMessages) { ProgressLogWriter(String.Format(">>> Problem: {0}.", ex.Message)); }
+                    // A failed copy is always shown, even while all messages are off, and no
+                    // retention runs, because no new generation was written.
+                    ProgressLogWriter(String.Format(">>> Problem: {0}.", ex.Message));
+                    return;
                 }
 
                 // Retention below only runs in stand-alone mode, and only just after a new copy
@@ -862,9 +866,10 @@ namespace CanopyBackup
                     int findAction = fileNameOnly.IndexOf("Action");
                     int findMW = fileNameOnly.IndexOf("MainWindow");
                     // Every generation of the same source file shares the name part before the
-                    // extension, so this pattern finds the whole backup set for that file,
-                    // including the copy just made.
-                    List<string> fileList = Directory.EnumerateFiles(pathFile, (fileNameOnly + "*")).ToList();
+                    // extension, so this finds the whole backup set for that file, including the
+                    // copy just made. The pattern alone would also take in the backups of a longer
+                    // name such as a.txt.bak, so only an equal name part is kept.
+                    List<string> fileList = Directory.EnumerateFiles(pathFile, (fileNameOnly + "*")).Where(x => String.Equals(Path.GetFileNameWithoutExtension(x), fileNameOnly, StringComparison.OrdinalIgnoreCase)).ToList();
                     // Sorting by name puts the oldest backup first, because the extension begins
                     // with a yyyyMMdd date. Both the period pass and the generation trim rely on
                     // index 0 being the oldest.
