@@ -421,9 +421,11 @@ namespace CanopyBackup
         public async void TimerScan(Object sender, EventArgs e)
         {
             this.rt.Enabled = false;
-            if (cnpy.lstCanopys.Count == 0)
+            // A Canopy that is listed but not in use, such as a drive not plugged in at the start,
+            // leaves nowhere to back up to as well.
+            if (cnpy.lstCanopys.Count == 0 || String.IsNullOrEmpty(cnpy.LocnCanopy))
             {
-                ProgressLogWriter(">> No Canopy Folders Defined, nowhere to back up to!");
+                ProgressLogWriter(">> No Canopy Folder in use, nowhere to back up to!");
             } else
             { 
 
@@ -615,6 +617,13 @@ namespace CanopyBackup
         private async Task ScanFldrs()
         {
             //For each backup folder check it for changes and copy any new files to Canopy folder
+            // Without a Canopy in use there is nowhere to back up to. lastRun is left as it is, so
+            // the changes are still found once a Canopy is in use.
+            if (String.IsNullOrEmpty(cnpy.LocnCanopy))
+            {
+                ProgressLogWriter(">> No Canopy Folder in use, nowhere to back up to!");
+                return;
+            }
             try
             {
                 int minsToCheck = _tmrInterval;
