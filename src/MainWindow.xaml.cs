@@ -30,13 +30,7 @@ namespace CanopyBackup
         {
             InitializeComponent();
 
-            pathSettings = this.GetType().Namespace;
-
             #region Programming When testing use Application folder
-            string CurrFldr = Environment.CurrentDirectory;
-            string AppFldr = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-            string DocFldr = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-
             // When debugging, the settings are kept in a fixed folder. Otherwise they go in the
             // user's Application Data folder.
             if (System.Diagnostics.Debugger.IsAttached)
@@ -280,8 +274,6 @@ namespace CanopyBackup
             {
                 // The list index is the same in cnpy.lstCanopys and in the list box, so the model
                 // entry has to be removed by this index before the list box item is removed.
-                TextBlock tbk = (TextBlock)((StackPanel)lbxCanopyFldrs.SelectedItem).Children[0];
-                string FldrPath = tbk.Text;
                 cnpy.lstCanopys.RemoveAt(lbxCanopyFldrs.SelectedIndex);
 
                 lbxCanopyFldrs.Items.RemoveAt(lbxCanopyFldrs.SelectedIndex);
@@ -448,8 +440,6 @@ namespace CanopyBackup
                     }
                 }
             }
-                List<CanopyData.BackupFldr> notYetBkpUpFldrs = new List<CanopyData.BackupFldr>();
-                notYetBkpUpFldrs.AddRange(cnpy.lstBkpFldrs.ToList().Select(x => x).Where(x => x.DoFullBackup));
 
             // ctrMinutes counts down one per tick. A real scan happens every _tmrInterval ticks,
             // for example every 7 minutes, and the counter is then reset.
@@ -470,7 +460,7 @@ namespace CanopyBackup
         {
             // The current seconds are taken off so the time shown is a whole minute. For example,
             // at 10:15:40 with 7 minutes left, this shows 10:22.
-            ProgressLogWriter("> Next Backup check at " + DateTime.Now.AddMinutes((double)ctrMinutes).AddSeconds((double)-DateTime.Now.Second).ToString("HH:mm"));
+            ProgressLogWriter("> Next Backup check at " + DateTime.Now.AddMinutes(ctrMinutes).AddSeconds(-DateTime.Now.Second).ToString("HH:mm"));
         }
 
         /// <summary>
@@ -739,8 +729,6 @@ namespace CanopyBackup
 
                 // A duringLastMinutes value of -1 means every file qualifies, whatever its write
                 // time.
-                DateTime acceptableDate = DateTime.Now.AddMinutes(-duringLastMinutes);
-
                 foreach (var fil in Directory.EnumerateFiles(pathFldr))
                 {
                     if (fil.IndexOf(":\\") > 0)
@@ -807,8 +795,6 @@ namespace CanopyBackup
                     ChkDir(dir, duringLastMinutes);
                 }
 
-                DateTime acceptableDate = DateTime.Now.AddMinutes(-duringLastMinutes);
-
                 foreach (var fil in Directory.EnumerateFiles(pathFldr))
                 {
                     if (fil.IndexOf(":\\") > 0)
@@ -857,7 +843,6 @@ namespace CanopyBackup
                 }
                 catch (Exception ex)
                 {
-                    string ExMessage = ex.Message;
                     // A failed copy is always shown, even while all messages are off, and no
                     // retention runs, because no new generation was written.
                     ProgressLogWriter(String.Format(">>> Problem: {0}.", ex.Message));
@@ -872,8 +857,6 @@ namespace CanopyBackup
 
                     string pathFile = Path.GetDirectoryName(destFull);
                     string fileNameOnly = Path.GetFileNameWithoutExtension(destFull);
-                    int findAction = fileNameOnly.IndexOf("Action");
-                    int findMW = fileNameOnly.IndexOf("MainWindow");
                     // Every generation of the same source file shares the name part before the
                     // extension, so this finds the whole backup set for that file, including the
                     // copy just made. The pattern alone would also take in the backups of a longer
@@ -903,7 +886,6 @@ namespace CanopyBackup
                                 alreadyKept = 0;
                                 for (int Lp1 = 0; Lp1 < fileList.Count; Lp1++)
                                 {
-                                    string xx = fileList[Lp1];
                                     string dateNextFileBkp = Path.GetExtension(fileList[Lp1]).Substring(1, 8).Insert(6, "-").Insert(4, "-");
 
                                     DateTime compareDate = Convert.ToDateTime(dateNextFileBkp);
@@ -937,7 +919,6 @@ namespace CanopyBackup
                                     // files have been kept than have been examined.
                                     if ((KeepInPeriod != "D1" && alreadyKept < Lp1) || (KeepInPeriod == "D1" && dateLastFileBkpAlreadyRead == dateNextFileBkp && Lp1 > 0))
                                     {   // Delete the oldest backup with an identical date to the previous one. (That is to a maximum of one per day/month/year ... whatever depending on the KeepInPeroid selected)
-                                        string xxx = fileList[Lp1 - 1];
                                         // Lp1 is stepped back before the delete. After the entry
                                         // is removed from the list, the next pass looks at the
                                         // file that slid into this slot, so no entry is skipped.
@@ -961,7 +942,6 @@ namespace CanopyBackup
                         // just keep x number of generations
                         while (fileList.Count > numFilesToKeep)
                         {
-                            string xx = fileList[0];
                             File.Delete(fileList[0]);
                             // The entry leaves the list only once the file is gone from disk.
                             if (!File.Exists(fileList[0])) fileList.RemoveAt(0);
@@ -998,8 +978,7 @@ namespace CanopyBackup
             }
             catch (Exception ge)
             {
-                string geMess = ge.Message;
-                MessageBox.Show(String.Format("Failed to create {0}{1}{2}{3}", path, Environment.NewLine, Environment.NewLine, geMess), "6] Oops, something has gone wrong!");
+                MessageBox.Show(String.Format("Failed to create {0}{1}{2}{3}", path, Environment.NewLine, Environment.NewLine, ge.Message), "6] Oops, something has gone wrong!");
             }
         }
 
