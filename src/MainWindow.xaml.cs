@@ -59,7 +59,7 @@ namespace CanopyBackup
                     // its settings are applied only once.
                     if (!System.Diagnostics.Debugger.IsAttached)
                     {
-                        File.Delete(System.IO.Path.Combine(System.Environment.CurrentDirectory, "Canopy.json"));
+                        File.Delete(cnpy.VerifyFileName(fileSettings, System.Environment.CurrentDirectory));
                     }
                 }
 
