@@ -232,10 +232,10 @@ namespace CanopyBackup
 
             // System.Timers.Timer raises Elapsed on a thread-pool thread, not on the UI thread.
             // The one-minute tick drives the countdown in ctrMinutes.
-            rt = new System.Timers.Timer();
+            scanTimer = new System.Timers.Timer();
             ctrMinutes = _tmrInterval;
-            rt.Interval = 60 * 1000;    // one minute in milliseconds
-            rt.Elapsed += new ElapsedEventHandler(TimerScan);
+            scanTimer.Interval = 60 * 1000;    // one minute in milliseconds
+            scanTimer.Elapsed += new ElapsedEventHandler(TimerScan);
 
             // Files that were collected in a local Canopy while the network was away are moved up
             // to the network Canopy before the first scan starts.
@@ -254,7 +254,7 @@ namespace CanopyBackup
 
             // The timer starts only after the startup scan, so a tick never runs at the same time
             // as that scan.
-            rt.Start();
+            scanTimer.Start();
             ProgressLogWriter("> Next Backup check at " + DateTime.Now.AddMinutes(_tmrInterval).ToString("HH:mm"));
             LogWriteNextBackupTime();
 
@@ -262,7 +262,7 @@ namespace CanopyBackup
 
         private void btnExit_Click(object sender, RoutedEventArgs e)
         {
-            rt.Enabled = false;
+            scanTimer.Enabled = false;
             cnpy.Save(fileSettings, pathSettings);
 
             Close();
@@ -328,37 +328,37 @@ namespace CanopyBackup
             // The timer is paused while the backup list changes, so a tick never walks the list as
             // it is being changed. It is switched back on only if it was on: a tick or a scan that
             // is still running has switched it off and switches it on when it ends.
-            bool timerWasOn = rt.Enabled;
-            rt.Enabled = false;
+            bool timerWasOn = scanTimer.Enabled;
+            scanTimer.Enabled = false;
 
             if (e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop))
             {
-                string[] FileName = (string[])e.Data.GetData(System.Windows.DataFormats.FileDrop);
+                string[] droppedPaths = (string[])e.Data.GetData(System.Windows.DataFormats.FileDrop);
 
-                foreach (var itm in FileName)
+                foreach (var itm in droppedPaths)
                 {
-                    CanopyData.BackupFldr BackupFldrArray = new CanopyData.BackupFldr();
-                    BackupFldrArray.FldrPath = itm;
+                    CanopyData.BackupFldr newBkpFldr = new CanopyData.BackupFldr();
+                    newBkpFldr.FldrPath = itm;
                     // New folders start inactive with a full backup pending. They are only scanned
                     // once they have been activated.
-                    BackupFldrArray.Active = false;
-                    BackupFldrArray.DoFullBackup = true;
-                    cnpy.lstBkpFldrs.Add(BackupFldrArray);
-                    lbxBkpFldrs.Items.Add(BackupFldrArray.ForDisplay(lbxBkpFldrs.ActualWidth));
+                    newBkpFldr.Active = false;
+                    newBkpFldr.DoFullBackup = true;
+                    cnpy.lstBkpFldrs.Add(newBkpFldr);
+                    lbxBkpFldrs.Items.Add(newBkpFldr.ForDisplay(lbxBkpFldrs.ActualWidth));
                     ProgressLogWriter(">>> " + itm + " added to Canopy, complete set up and activate.");
                 }
             }
 
-            rt.Enabled = timerWasOn;
+            scanTimer.Enabled = timerWasOn;
         }
 
         private void lbxCanopyFldrs_Drop(object sender, DragEventArgs e)
         {
             if (e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop))
             {
-                string[] FileName = (string[])e.Data.GetData(System.Windows.DataFormats.FileDrop);
+                string[] droppedPaths = (string[])e.Data.GetData(System.Windows.DataFormats.FileDrop);
 
-                foreach (var itm in FileName)
+                foreach (var itm in droppedPaths)
                 {
                     if (cnpy.ContainsCanopy(itm))
                     {
@@ -412,7 +412,7 @@ namespace CanopyBackup
         /// </summary>
         public async void TimerScan(Object sender, EventArgs e)
         {
-            this.rt.Enabled = false;
+            this.scanTimer.Enabled = false;
             // A Canopy that is listed but not in use, such as a drive not plugged in at the start,
             // leaves nowhere to back up to as well.
             if (cnpy.lstCanopys.Count == 0 || String.IsNullOrEmpty(cnpy.LocnCanopy))
@@ -453,7 +453,7 @@ namespace CanopyBackup
                 LogWriteNextBackupTime();
             }
             }
-            this.rt.Enabled = true;
+            this.scanTimer.Enabled = true;
         }
 
         private void LogWriteNextBackupTime()
@@ -540,10 +540,10 @@ namespace CanopyBackup
         {
             // The timer is paused during the manual scan, and the countdown is reset afterwards,
             // so an automatic scan doesn't follow straight after.
-            rt.Enabled = false;
+            scanTimer.Enabled = false;
             await Task.Run(() => ScanFldrs());
 
-            rt.Enabled = true;
+            scanTimer.Enabled = true;
             ctrMinutes = _tmrInterval;
             if (System.Diagnostics.Debugger.IsAttached) { ProgressLogWriter(">#> Next Backup check at " + DateTime.Now.AddMinutes(_tmrInterval).ToString("HH:mm")); }
             LogWriteNextBackupTime();
@@ -602,7 +602,7 @@ namespace CanopyBackup
 
         }
 
-        System.Timers.Timer rt;
+        System.Timers.Timer scanTimer;
         const int _tmrInterval = 7;
         private async Task ScanFldrs()
         {
