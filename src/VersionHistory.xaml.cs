@@ -8,27 +8,27 @@ namespace CanopyBackup
 	{
 		string _ProductName;
 		Azotus.ChangeHistory _ChgHist;
-		public VersionHistory(String ProductName, Azotus.ChangeHistory VersionHistory)
+		public VersionHistory(String ProductName, Azotus.ChangeHistory changeHistory)
 		{
 			InitializeComponent();
 			_ProductName = ProductName;
-			_ChgHist = VersionHistory;
+			_ChgHist = changeHistory;
 		}
 
 		private void Window_Loaded(object sender, RoutedEventArgs e)
 		{
-			String s = ""; ;
+			String latestVrm = "";
 			this.Title = _ProductName + " Version History";
-			foreach (Azotus.ChangeHistory.ChangeDetails z in _ChgHist.lstModHist)
+			foreach (Azotus.ChangeHistory.ChangeDetails change in _ChgHist.lstModHist)
 			{
 				// Each entry is prefixed with a newline, so the text starts with a blank line.
-				tbxVersionHistory.Text += Environment.NewLine + z.ToString();
-				s = z.VRM;
+				tbxVersionHistory.Text += Environment.NewLine + change.ToString();
+				latestVrm = change.VRM;
 			}
-			// s ends up as the VRM of the last entry in lstModHist, so the heading shows the
+			// latestVrm ends up as the VRM of the last entry in lstModHist, so the heading shows the
 			// latest version only if that list is in ascending order; with an empty list it shows
 			// the bare name.
-			lblTitle.Content = _ProductName + s;
+			lblTitle.Content = _ProductName + latestVrm;
 		}
 
 		private void btnClose_Click(object sender, RoutedEventArgs e)
