@@ -50,21 +50,19 @@ namespace CanopyBackup
 
             // The initial or admin file in the working folder is loaded first, also on a first run
             // when the user has no settings file yet, and then the user file is loaded over it.
-            if (File.Exists(cnpy.VerifyFileName(fileSettings, pathSettings)) || File.Exists(cnpy.VerifyFileName(fileSettings, System.Environment.CurrentDirectory)))
-            {   // This is an Administrator/Owner or User's Application Data version
-                if (File.Exists(cnpy.VerifyFileName(fileSettings, System.Environment.CurrentDirectory)))
-                {   // this is an initial/admin settings file.
-                    cnpy.Load(fileSettings, System.Environment.CurrentDirectory);
-                    // Outside the debugger, the initial file is deleted once it has been read, so
-                    // its settings are applied only once.
-                    if (!System.Diagnostics.Debugger.IsAttached)
-                    {
-                        File.Delete(cnpy.VerifyFileName(fileSettings, System.Environment.CurrentDirectory));
-                    }
+            // Each file is loaded only if it exists.
+            if (File.Exists(cnpy.VerifyFileName(fileSettings, System.Environment.CurrentDirectory)))
+            {   // this is an initial/admin settings file.
+                cnpy.Load(fileSettings, System.Environment.CurrentDirectory);
+                // Outside the debugger, the initial file is deleted once it has been read, so
+                // its settings are applied only once.
+                if (!System.Diagnostics.Debugger.IsAttached)
+                {
+                    File.Delete(cnpy.VerifyFileName(fileSettings, System.Environment.CurrentDirectory));
                 }
-
-                if (File.Exists(cnpy.VerifyFileName(fileSettings, pathSettings))) cnpy.Load(fileSettings, pathSettings);
             }
+
+            if (File.Exists(cnpy.VerifyFileName(fileSettings, pathSettings))) cnpy.Load(fileSettings, pathSettings);
 
             #endregion
 
